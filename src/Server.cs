@@ -1,0 +1,174 @@
+using System.Collections.Generic;
+using System.Text;
+using System.Net.Sockets;
+using System.Net;
+using System.Threading;
+
+namespace FTP_Server
+{
+    /// <summary>
+    /// One static listener serves the process; clients is changed by the accept and receive threads
+    /// and read by Send.
+    /// </summary>
+    class Server
+    {
+        private static Socket server;
+
+        private static bool isStarted;
+
+        private static List<Socket> clients;
+
+        public delegate void onConnected(Socket user);
+        public static event onConnected OnConnected;
+
+        public delegate void onDisconnected(Socket user);
+        public static event onDisconnected OnDisconnected;
+
+        public delegate void onReceived(Socket user, string message);
+        public static event onReceived OnReceived;
+
+        // Потоки для приема подключений и приема сообщений
+        private static Thread accept;
+
+        private static Thread receive;
+
+        public static void Start(IPAddress ip, int port)
+        {
+            // Объявление объекта для прослушивания клиентов
+            server = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+
+            // Присваиваем сокету локальную конечную точку
+            server.Bind(new IPEndPoint(ip, port));
+
+            // Указываем, что сокет занял прослушивание
+            server.Listen(100);
+
+            isStarted = true;
+
+            clients = new List<Socket>();
+
+            accept = new Thread(Accept);
+            receive = new Thread(Receive);
+
+            accept.Start();
+            receive.Start();
+        }
+
+        /// <summary>
+        /// Call only after Start, which creates accept, receive and clients. Closing the listener
+        /// first ends a blocked server.Accept with an exception.
+        /// </summary>
+        public static void Stop()
+        {
+            isStarted = false;
+            if (server != null)
+            {
+                server.Close();
+                server = null;
+            }
+            accept.Abort();
+            receive.Abort();
+            clients.Clear();
+        }
+
+        private static void Accept()
+        {
+            while (true)
+            {
+                try
+                {
+                    // Blocks until a client connects; any exception here or in a handler is
+                    // swallowed and the loop waits for the next client.
+                    Socket client = server.Accept();
+                    clients.Add(client);
+                    OnConnected.Invoke(client);
+                }
+                catch { }
+            }
+        }
+
+        private static void Receive()
+        {
+            while (true)
+            {
+                // Если список клиентов пуст, пропускаем шаг
+                if (clients.Count == 0)
+                    Thread.Sleep(1000);
+
+                // Перебираем список клиентов
+                for (int i = 0; i < clients.Count; i++)
+                {
+                    Socket client = clients[i];
+                    try
+                    {
+                        // Если в буфере есть доступные данные
+                        int receiveSize = client.Available;
+                        // Checking Available first keeps Receive from blocking on an idle client
+                        // and stalling the rest.
+                        if (receiveSize > 0)
+                        {
+                            // Создаем буфер и получаем данные
+                            byte[] msg = new byte[client.ReceiveBufferSize];
+                            int receive = client.Receive(msg);
+                            string message = Encoding.UTF8.GetString(msg, 0, receive);
+                            OnReceived.Invoke(client, message);
+                        }
+                    }
+                    catch
+                    {
+                        // Отключаем клиента
+                        clients.RemoveAt(i);
+                        // RemoveAt shifts later clients down one place; stepping i back keeps the
+                        // next one from being skipped.
+                        i--;
+                        if (client != null)
+                            OnDisconnected.Invoke(client);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Broadcasts to every client; the first failing send ends the loop, and Send itself
+        /// removes no client.
+        /// </summary>
+        public static void Send(string mes)
+        {
+            try
+            {
+                for (int i = 0; i < clients.Count; i++)
+                {
+                    clients[i].Send(Encoding.UTF8.GetBytes(mes));
+                }
+            }
+            catch { }
+        }
+
+        private static void Ping()
+        {
+            while (true)
+            {
+                if (clients.Count == 0)
+                    Thread.Sleep(5000);
+
+                for (int i = 0; i < clients.Count; i++)
+                {
+                    Socket client = clients[i];
+                    try
+                    {
+                        client.Send(Encoding.UTF8.GetBytes("PING"));
+                    }
+                    catch
+                    {
+                        // Отключаем клиента
+                        clients.RemoveAt(i);
+                        i--;
+                        OnDisconnected.Invoke(client);
+                    }
+                }
+
+                Thread.Sleep(5000);
+            }
+        }
+    }
+}
