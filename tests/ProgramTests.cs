@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+// The program always takes port 4444 and Server is static: no two tests may run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FTP_Server.Tests
+{
+    /// <summary>
+    /// Runs the built program as a user starts it, its standard input kept open as a console's is.
+    /// </summary>
+    public class ProgramTests : IDisposable
+    {
+        private readonly Process program;
+
+        private readonly StringBuilder output = new StringBuilder();
+
+        public ProgramTests()
+        {
+            program = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "FTP_Server.dll"))
+            {
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                StandardOutputEncoding = Encoding.UTF8
+            });
+            program.OutputDataReceived += (sender, e) => { lock (output) output.Append(e.Data).Append('\n'); };
+            program.BeginOutputReadLine();
+        }
+
+        public void Dispose()
+        {
+            program.Kill();
+            program.WaitForExit();
+        }
+
+        // Connects to the program, waiting for it to come up, and returns the client's endpoint as the program shows it.
+        private static TcpClient Connect(out string endPoint)
+        {
+            for (int tries = 0; ; tries++)
+            {
+                try
+                {
+                    TcpClient client = new TcpClient(AddressFamily.InterNetwork) { ReceiveTimeout = 15000 };
+                    client.Connect(IPAddress.Loopback, 4444);
+                    endPoint = client.Client.LocalEndPoint.ToString();
+                    return client;
+                }
+                catch (SocketException) when (tries < 100)
+                {
+                    Thread.Sleep(200);
+                }
+            }
+        }
+
+        private void WaitForOutput(string text)
+        {
+            for (int i = 0; i < 150; i++)
+            {
+                lock (output)
+                    if (output.ToString().Contains(text))
+                        return;
+                Thread.Sleep(100);
+            }
+            Assert.Fail("Not shown: " + text + "\nOutput:\n" + output);
+        }
+
+        [Fact]
+        public void ShowsConnectedClientAndItsMessage()
+        {
+            using TcpClient client = Connect(out string endPoint);
+            WaitForOutput("Подключился клиент " + endPoint);
+
+            client.GetStream().Write(Encoding.UTF8.GetBytes("привет, сервер"));
+            WaitForOutput(endPoint + " сообщение:\nпривет, сервер\n");
+        }
+    }
+}
