@@ -7,8 +7,8 @@ using System.Threading;
 namespace FTP_Server
 {
     /// <summary>
-    /// One static listener serves the process; clients is changed by the accept and receive threads
-    /// and read by Send.
+    /// One static listener serves the process; clients is changed by the accept, receive and ping
+    /// threads and read by Send, each under lock (clients).
     /// </summary>
     class Server
     {
@@ -80,7 +80,8 @@ namespace FTP_Server
                     // Blocks until a client connects; any exception here or in a handler is
                     // swallowed and the loop waits for the next client.
                     Socket client = server.Accept();
-                    clients.Add(client);
+                    lock (clients)
+                        clients.Add(client);
                     OnConnected.Invoke(client);
                 }
                 catch { }
@@ -96,35 +97,36 @@ namespace FTP_Server
                     Thread.Sleep(1000);
 
                 // Перебираем список клиентов
-                for (int i = 0; i < clients.Count; i++)
-                {
-                    Socket client = clients[i];
-                    try
+                lock (clients)
+                    for (int i = 0; i < clients.Count; i++)
                     {
-                        // Если в буфере есть доступные данные
-                        int receiveSize = client.Available;
-                        // Checking Available first keeps Receive from blocking on an idle client
-                        // and stalling the rest.
-                        if (receiveSize > 0)
+                        Socket client = clients[i];
+                        try
                         {
-                            // Создаем буфер и получаем данные
-                            byte[] msg = new byte[client.ReceiveBufferSize];
-                            int receive = client.Receive(msg);
-                            string message = Encoding.UTF8.GetString(msg, 0, receive);
-                            OnReceived.Invoke(client, message);
+                            // Если в буфере есть доступные данные
+                            int receiveSize = client.Available;
+                            // Checking Available first keeps Receive from blocking on an idle client
+                            // and stalling the rest.
+                            if (receiveSize > 0)
+                            {
+                                // Создаем буфер и получаем данные
+                                byte[] msg = new byte[client.ReceiveBufferSize];
+                                int receive = client.Receive(msg);
+                                string message = Encoding.UTF8.GetString(msg, 0, receive);
+                                OnReceived.Invoke(client, message);
+                            }
+                        }
+                        catch
+                        {
+                            // Отключаем клиента
+                            clients.RemoveAt(i);
+                            // RemoveAt shifts later clients down one place; stepping i back keeps the
+                            // next one from being skipped.
+                            i--;
+                            if (client != null)
+                                OnDisconnected.Invoke(client);
                         }
                     }
-                    catch
-                    {
-                        // Отключаем клиента
-                        clients.RemoveAt(i);
-                        // RemoveAt shifts later clients down one place; stepping i back keeps the
-                        // next one from being skipped.
-                        i--;
-                        if (client != null)
-                            OnDisconnected.Invoke(client);
-                    }
-                }
             }
         }
 
@@ -136,10 +138,11 @@ namespace FTP_Server
         {
             try
             {
-                for (int i = 0; i < clients.Count; i++)
-                {
-                    clients[i].Send(Encoding.UTF8.GetBytes(mes));
-                }
+                lock (clients)
+                    for (int i = 0; i < clients.Count; i++)
+                    {
+                        clients[i].Send(Encoding.UTF8.GetBytes(mes));
+                    }
             }
             catch { }
         }
@@ -151,21 +154,22 @@ namespace FTP_Server
                 if (clients.Count == 0)
                     Thread.Sleep(5000);
 
-                for (int i = 0; i < clients.Count; i++)
-                {
-                    Socket client = clients[i];
-                    try
+                lock (clients)
+                    for (int i = 0; i < clients.Count; i++)
                     {
-                        client.Send(Encoding.UTF8.GetBytes("PING"));
+                        Socket client = clients[i];
+                        try
+                        {
+                            client.Send(Encoding.UTF8.GetBytes("PING"));
+                        }
+                        catch
+                        {
+                            // Отключаем клиента
+                            clients.RemoveAt(i);
+                            i--;
+                            OnDisconnected.Invoke(client);
+                        }
                     }
-                    catch
-                    {
-                        // Отключаем клиента
-                        clients.RemoveAt(i);
-                        i--;
-                        OnDisconnected.Invoke(client);
-                    }
-                }
 
                 Thread.Sleep(5000);
             }

@@ -79,5 +79,37 @@ namespace FTP_Server.Tests
             client.GetStream().Write(Encoding.UTF8.GetBytes("привет, сервер"));
             WaitForOutput(endPoint + " сообщение:\nпривет, сервер\n");
         }
+
+        [Fact]
+        public void ServesClientsThatConnectSecondsApart()
+        {
+            TcpClient[] clients = new TcpClient[3];
+            for (int i = 0; i < clients.Length; i++)
+            {
+                Thread.Sleep(1500);
+                clients[i] = Connect(out string endPoint);
+                WaitForOutput("Подключился клиент " + endPoint);
+                clients[i].GetStream().Write(Encoding.UTF8.GetBytes("клиент " + i));
+                WaitForOutput(endPoint + " сообщение:\nклиент " + i + "\n");
+            }
+
+            program.StandardInput.WriteLine("to all");
+            foreach (TcpClient client in clients)
+                Assert.Contains("to all", Read(client, "to all"));
+        }
+
+        // Reads what the server sends until text has come.
+        private static string Read(TcpClient client, string text)
+        {
+            StringBuilder received = new StringBuilder();
+            byte[] buffer = new byte[1024];
+            while (!received.ToString().Contains(text))
+            {
+                int size = client.GetStream().Read(buffer);
+                Assert.NotEqual(0, size);
+                received.Append(Encoding.UTF8.GetString(buffer, 0, size));
+            }
+            return received.ToString();
+        }
     }
 }
