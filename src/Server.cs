@@ -32,6 +32,8 @@ namespace FTP_Server
 
         private static Thread receive;
 
+        private static Thread ping;
+
         public static void Start(IPAddress ip, int port)
         {
             // Объявление объекта для прослушивания клиентов
@@ -49,9 +51,11 @@ namespace FTP_Server
 
             accept = new Thread(Accept);
             receive = new Thread(Receive);
+            ping = new Thread(Ping);
 
             accept.Start();
             receive.Start();
+            ping.Start();
         }
 
         /// <summary>
@@ -68,6 +72,7 @@ namespace FTP_Server
             }
             accept.Abort();
             receive.Abort();
+            ping.Abort();
             clients.Clear();
         }
 

@@ -98,6 +98,20 @@ namespace FTP_Server.Tests
                 Assert.Contains("to all", Read(client, "to all"));
         }
 
+        [Fact]
+        public void AnnouncesClientThatLeftAndPingsTheRest()
+        {
+            using TcpClient staying = Connect(out string stayingEndPoint);
+            TcpClient leaving = Connect(out string leavingEndPoint);
+            WaitForOutput("Подключился клиент " + leavingEndPoint);
+
+            leaving.Close();
+            WaitForOutput("Отключился клиент " + leavingEndPoint);
+            lock (output)
+                Assert.DoesNotContain("Отключился клиент " + stayingEndPoint, output.ToString());
+            Assert.Contains("PING", Read(staying, "PING"));
+        }
+
         // Reads what the server sends until text has come.
         private static string Read(TcpClient client, string text)
         {
