@@ -59,8 +59,8 @@ namespace FTP_Server
         }
 
         /// <summary>
-        /// Call only after Start, which creates accept, receive and clients. Closing the listener
-        /// first ends a blocked server.Accept with an exception.
+        /// Call only after Start, which creates accept, receive, ping and clients. Closing the listener
+        /// first ends a blocked server.Accept with an exception; Stop returns once the threads have ended.
         /// </summary>
         public static void Stop()
         {
@@ -70,15 +70,15 @@ namespace FTP_Server
                 server.Close();
                 server = null;
             }
-            accept.Abort();
-            receive.Abort();
-            ping.Abort();
+            accept.Join();
+            receive.Join();
+            ping.Join();
             clients.Clear();
         }
 
         private static void Accept()
         {
-            while (true)
+            while (isStarted)
             {
                 try
                 {
@@ -95,7 +95,7 @@ namespace FTP_Server
 
         private static void Receive()
         {
-            while (true)
+            while (isStarted)
             {
                 // Если список клиентов пуст, пропускаем шаг
                 if (clients.Count == 0)
@@ -154,7 +154,7 @@ namespace FTP_Server
 
         private static void Ping()
         {
-            while (true)
+            while (isStarted)
             {
                 if (clients.Count == 0)
                     Thread.Sleep(5000);
