@@ -46,7 +46,7 @@ namespace FTP_Server.Tests
             {
                 try
                 {
-                    TcpClient client = new TcpClient(AddressFamily.InterNetwork) { ReceiveTimeout = 15000 };
+                    TcpClient client = new TcpClient(AddressFamily.InterNetwork);
                     client.Connect(IPAddress.Loopback, 4444);
                     endPoint = client.Client.LocalEndPoint.ToString();
                     return client;
@@ -112,13 +112,16 @@ namespace FTP_Server.Tests
             Assert.Contains("PING", Read(staying, "PING"));
         }
 
-        // Reads what the server sends until text has come.
-        private static string Read(TcpClient client, string text)
+        // Reads what the server sends until text has come; PING keeps coming, so the wait has its own end.
+        internal static string Read(TcpClient client, string text)
         {
             StringBuilder received = new StringBuilder();
             byte[] buffer = new byte[1024];
+            Stopwatch waited = Stopwatch.StartNew();
+            client.ReceiveTimeout = 15000;
             while (!received.ToString().Contains(text))
             {
+                Assert.True(waited.Elapsed.TotalSeconds < 15, "Not received: " + text + "\nReceived: " + received);
                 int size = client.GetStream().Read(buffer);
                 Assert.NotEqual(0, size);
                 received.Append(Encoding.UTF8.GetString(buffer, 0, size));
