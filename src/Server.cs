@@ -136,20 +136,20 @@ namespace FTP_Server
         }
 
         /// <summary>
-        /// Broadcasts to every client; the first failing send ends the loop, and Send itself
+        /// Broadcasts to every client; a client whose send fails is skipped, and Send itself
         /// removes no client.
         /// </summary>
         public static void Send(string mes)
         {
-            try
-            {
-                lock (clients)
-                    for (int i = 0; i < clients.Count; i++)
+            lock (clients)
+                for (int i = 0; i < clients.Count; i++)
+                {
+                    try
                     {
                         clients[i].Send(Encoding.UTF8.GetBytes(mes));
                     }
-            }
-            catch { }
+                    catch { }
+                }
         }
 
         private static void Ping()

@@ -29,6 +29,32 @@ namespace FTP_Server.Tests
         }
 
         [Fact]
+        public void SendReachesLiveClientPastDeadOne()
+        {
+            int port = FreePort();
+            Server.Start(IPAddress.Loopback, port);
+            TcpClient dead = new TcpClient(AddressFamily.InterNetwork);
+            dead.Connect(IPAddress.Loopback, port);
+            Thread.Sleep(300);
+            using TcpClient live = new TcpClient(AddressFamily.InterNetwork);
+            live.Connect(IPAddress.Loopback, port);
+            Thread.Sleep(300);
+
+            dead.Close();
+            Server.Send("first");
+            Thread.Sleep(300);
+            Server.Send("second");
+            try
+            {
+                Assert.Contains("first", ProgramTests.Read(live, "second"));
+            }
+            finally
+            {
+                Server.Stop();
+            }
+        }
+
+        [Fact]
         public void StopEndsServerAndFreesPort()
         {
             int port = FreePort();
