@@ -39,15 +39,15 @@ namespace FTP_Server.Tests
             program.WaitForExit();
         }
 
-        // Connects to the program, waiting for it to come up, and returns the client's endpoint as the program shows it.
-        private static TcpClient Connect(out string endPoint)
+        // Connects to the server, waiting for it to come up, and returns the client's endpoint as the server shows it.
+        internal static TcpClient Connect(out string endPoint, int port = 4444)
         {
             for (int tries = 0; ; tries++)
             {
                 try
                 {
                     TcpClient client = new TcpClient(AddressFamily.InterNetwork);
-                    client.Connect(IPAddress.Loopback, 4444);
+                    client.Connect(IPAddress.Loopback, port);
                     endPoint = client.Client.LocalEndPoint.ToString();
                     return client;
                 }

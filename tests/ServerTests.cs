@@ -33,11 +33,9 @@ namespace FTP_Server.Tests
         {
             int port = FreePort();
             Server.Start(IPAddress.Loopback, port);
-            TcpClient dead = new TcpClient(AddressFamily.InterNetwork);
-            dead.Connect(IPAddress.Loopback, port);
+            TcpClient dead = ProgramTests.Connect(out _, port);
             Thread.Sleep(300);
-            using TcpClient live = new TcpClient(AddressFamily.InterNetwork);
-            live.Connect(IPAddress.Loopback, port);
+            using TcpClient live = ProgramTests.Connect(out _, port);
             Thread.Sleep(300);
 
             dead.Close();
@@ -59,8 +57,7 @@ namespace FTP_Server.Tests
         {
             int port = FreePort();
             Server.Start(IPAddress.Loopback, port);
-            using TcpClient client = new TcpClient(AddressFamily.InterNetwork);
-            client.Connect(IPAddress.Loopback, port);
+            using TcpClient client = ProgramTests.Connect(out _, port);
 
             Server.Stop();
             Assert.Throws<SocketException>(() => new TcpClient(AddressFamily.InterNetwork).Connect(IPAddress.Loopback, port));
