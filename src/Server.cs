@@ -129,7 +129,10 @@ namespace FTP_Server
                             // next one from being skipped.
                             i--;
                             if (client != null)
+                            {
                                 OnDisconnected.Invoke(client);
+                                client.Close();
+                            }
                         }
                     }
             }
@@ -173,6 +176,7 @@ namespace FTP_Server
                             clients.RemoveAt(i);
                             i--;
                             OnDisconnected.Invoke(client);
+                            client.Close();
                         }
                     }
 
