@@ -116,8 +116,8 @@ namespace FTP_Server
                             {
                                 // Создаем буфер и получаем данные
                                 byte[] msg = new byte[client.ReceiveBufferSize];
-                                int receive = client.Receive(msg);
-                                string message = Encoding.UTF8.GetString(msg, 0, receive);
+                                int received = client.Receive(msg);
+                                string message = Encoding.UTF8.GetString(msg, 0, received);
                                 OnReceived.Invoke(client, message);
                             }
                         }
